@@ -188,19 +188,11 @@ namespace CalvoTia.HT
                     }
                 }
             }
-            // font-family keeps only the first name of the list, also capped at 33 characters. It
-            // runs after the font shorthand, so it replaces any typeface set there.
+            // font-family keeps only the first name of the list (after the generic mapping), also
+            // capped at 33 characters. It runs after the font shorthand, so it replaces any typeface set there.
             if (ExtractSpanStyleAttrib(pProp, "font-family", out e.TempString))
             {
-                k = e.TempString.Length;
-                for (i = 0; i < k; i++)
-                    if (e.TempString[i] == ',')
-                        break;
-                if (i > 33)
-                    i = 33;
-                e.TempString = e.TempString.Substring(0, i);
-
-                // Generic family names are mapped to concrete faces: arial/helvetica and
+                // Generic family names in the whole list are mapped to concrete faces: arial/helvetica and
                 // sans-serif become arial, and serif becomes Times New Roman. The sans-serif test
                 // must come before serif, because "serif" is a substring of "sans-serif".
                 if (e.TempString.IndexOf(",") >= 0)
@@ -210,6 +202,14 @@ namespace CalvoTia.HT
                         e.TempString = "arial";
                     else if (e.TempString.IndexOf("serif") >= 0)
                         e.TempString = "Times New Roman";
+
+                k = e.TempString.Length;
+                for (i = 0; i < k; i++)
+                    if (e.TempString[i] == ',')
+                        break;
+                if (i > 33)
+                    i = 33;
+                e.TempString = e.TempString.Substring(0, i);
 
                 pStyle.TypeFace = e.TempString;
                 pStyle.PropUsed |= (uint)ePropUsed.FontTypeFace;
