@@ -170,6 +170,7 @@ namespace CalvoTia.WH
                 if (!tern.SetTerBuffer(rtf, ""))
                     return PrintError(MSG_READ_ERROR, "Error reading rtf data", null);
             }
+            SetPaper(tern);
             
             // set the HTML TITLE 
             if ((HtmlDocTitle != null) && (HtmlDocTitle.Length > 0))
@@ -238,6 +239,7 @@ namespace CalvoTia.WH
                     return null;
                 }
             }
+            SetPaper(tern);
 
             // set the HTML TITLE
             if ((HtmlDocTitle != null) && (HtmlDocTitle.Length > 0))
