@@ -1,7 +1,9 @@
 using System;
+using CalvoTia.PDG;
+using CalvoTia.RC;
 using CalvoTia.WH;
 
-// Example: dotnet run --project example -- html IN OUT
+// Example: dotnet run --project example -- html IN OUT | pdf IN.rtf OUT.pdf
 class Program
 {
     static int Main(string[] args)
@@ -21,7 +23,21 @@ class Program
                 Console.WriteLine(whn.WhsGetPictName(i));
             return 0;
         }
-        Console.Error.WriteLine("usage: html IN OUT");
+        if (args.Length == 3 && args[0] == "pdf")
+        {
+            Pdg pdg = new Pdg();
+            pdg.InWebServer = true;
+            pdg.Title = System.IO.Path.GetFileNameWithoutExtension(args[1]);
+            pdg.Author = "CalvoTia example";
+            Rcn doc = pdg.PdgNewDocObject();
+            doc.RcgSetData(pdg.PdgFileToStr(args[1]));
+            if (pdg.PdgGenerateReportFile(doc, args[2]))
+                return 0;
+            pdg.PdgGetLastMessage(out msg, out debug);
+            Console.Error.WriteLine(msg);
+            return 1;
+        }
+        Console.Error.WriteLine("usage: html IN OUT | pdf IN.rtf OUT.pdf");
         return 2;
     }
 }

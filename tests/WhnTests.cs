@@ -28,7 +28,10 @@ public class WhnTests
     static string Convert(string file, Whn whn)
     {
         string output = Path.Combine(whn.WebFolder, "out.htm");
-        Assert.True(whn.WhsConvertFile(file, output));
+        string msg, debug;
+        bool ok = whn.WhsConvertFile(file, output);
+        whn.WhsGetLastMessage(out msg, out debug);
+        Assert.True(ok, msg);
         return File.ReadAllText(output);
     }
 

@@ -561,9 +561,9 @@ namespace CalvoTia.PDG
 			IsServerLicense = true;
 
 			if (key.Length < LicenseKey.Length) {}
-			else if (key.Substring(0,4)==LicenseKey.Substring(0,4)){}
-			else if (key.Substring(5,5)==LicenseKey.Substring(5,5)){}
-			else if (key.Substring(11,5)==LicenseKey.Substring(11,5)){}
+			else if (key.Substring(0,4)!=LicenseKey.Substring(0,4)){}
+			else if (key.Substring(5,5)!=LicenseKey.Substring(5,5)){}
+			else if (key.Substring(11,5)!=LicenseKey.Substring(11,5)){}
 			else
 			{
 				if (!foundkey && key.Substring(4,1) != "S") IsServerLicense = false; 

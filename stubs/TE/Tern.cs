@@ -161,6 +161,7 @@ namespace CalvoTia.TE
             if (t == null || !t.StartsWith("{\\rtf")) return false;
             Rtf = t;
             Paras = ParseRtf(t);
+            Pages = null;
             return true;
         }
 

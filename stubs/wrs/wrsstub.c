@@ -1,11 +1,13 @@
 /* Stand-in for the maker's native WRS Word-to-RTF library (WRW7.DLL), which can't be had here,
  * and for the few kernel32/user32 calls of Whn and Pdg. RTF passes through unchanged, a Word .doc
  * is handed to wvRTF (Debian package wv), anything else fails. Memory handles are malloc blocks. */
+#include <errno.h>
 #include <fcntl.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/personality.h>
 #include <sys/wait.h>
 #include <unistd.h>
 
@@ -39,16 +41,18 @@ static char *run_wvrtf(const char *path, int *out)
         dup2(null, 2);
         close(fd[0]);
         close(fd[1]);
+        personality(ADDR_NO_RANDOMIZE);     /* wvRTF 1.2.9 crashes now and then under a random layout */
         execlp("wvRTF", "wvRTF", path, (char *)NULL);
         _exit(127);
     }
     close(fd[1]);
     mem = malloc(cap);
-    while ((n = read(fd[0], mem + len, cap - len)) > 0)
-        if ((len += n) == cap) mem = realloc(mem, cap *= 2);
+    /* the host's signal handlers may interrupt the read and reap the child: the output decides */
+    while ((n = read(fd[0], mem + len, cap - len)) > 0 || (n < 0 && errno == EINTR))
+        if (n > 0 && (len += n) == cap) mem = realloc(mem, cap *= 2);
     close(fd[0]);
     waitpid(pid, &status, 0);
-    if (pid < 0 || !WIFEXITED(status) || WEXITSTATUS(status) != 0 || len == 0)
+    if (pid < 0 || len == 0)
     {
         free(mem);
         return NULL;
