@@ -1,9 +1,11 @@
 using System;
+using CalvoTia.HT;
 using CalvoTia.PDG;
 using CalvoTia.RC;
+using CalvoTia.TE;
 using CalvoTia.WH;
 
-// Example: dotnet run --project example -- html IN OUT | pdf IN.rtf OUT.pdf
+// Example: dotnet run --project example -- html IN OUT | pdf IN.rtf OUT.pdf | import FILE.htm
 class Program
 {
     static int Main(string[] args)
@@ -37,7 +39,21 @@ class Program
             Console.Error.WriteLine(msg);
             return 1;
         }
-        Console.Error.WriteLine("usage: html IN OUT | pdf IN.rtf OUT.pdf");
+        if (args.Length == 2 && args[0] == "import")
+        {
+            Tern tern = Htn.HtnTern();
+            Htn htn = new Htn(tern);
+            tern.TerSetHtnAssembly(System.Reflection.Assembly.GetAssembly(htn.GetType()));
+            tern.TerSetHtnObject(htn);
+            if (!tern.ReadTerFile(args[1]))
+            {
+                Console.Error.WriteLine("Error reading " + args[1]);
+                return 1;
+            }
+            Console.WriteLine(tern.GetTerBuffer());
+            return 0;
+        }
+        Console.Error.WriteLine("usage: html IN OUT | pdf IN.rtf OUT.pdf | import FILE.htm");
         return 2;
     }
 }

@@ -46,6 +46,9 @@ namespace CalvoTia.HT
 
         internal int RaisePicture(ref string name) { return Picture != null ? Picture(this, ref name) : 0; }
 
+        // The HTML reader, which Tern calls for HTML input: the document as RTF.
+        internal string HtmlToRtf(string html) { return new CIn().HtmlToRtf(this, html, tern.Width); }
+
         //=========================== HTML writer (Tern output format 4) ===========================
         string Esc(string s)
         {
