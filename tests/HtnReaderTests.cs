@@ -7,12 +7,19 @@ public class HtnReaderTests
 {
     static readonly byte[] Png = System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAQAAAAECAIAAAAmkwkpAAAAEElEQVR4nGP4z8AARwzEcQCukw/x0F8jngAAAABJRU5ErkJggg==");
 
-    static string Import(string html, Htn.EventPicture onPicture = null)
+    static Tern NewTern(out Htn htn)
     {
         Tern tern = Htn.HtnTern();
-        Htn htn = new Htn(tern);
+        htn = new Htn(tern);
         tern.TerSetHtnAssembly(System.Reflection.Assembly.GetAssembly(htn.GetType()));
         tern.TerSetHtnObject(htn);
+        return tern;
+    }
+
+    static string Import(string html, Htn.EventPicture onPicture = null)
+    {
+        Htn htn;
+        Tern tern = NewTern(out htn);
         if (onPicture != null) htn.Picture += onPicture;
         Assert.True(tern.SetTerBuffer(html, ""));
         return tern.GetTerBuffer();
@@ -23,13 +30,11 @@ public class HtnReaderTests
     {
         string dir = WhnTests.TempDir(), file = Path.Combine(dir, "page.htm");
         File.WriteAllBytes(Path.Combine(dir, "pic.png"), Png);
-        File.WriteAllText(file, "<html><head><title>No</title><style>h1 { color: #0000ff }</style></head><body>" +
+        File.WriteAllText(file, "\ufeff<html><head><title>No</title><style>h1 { color: #0000ff }</style></head><body>" +
             "<h1 style=\"text-align: center\">Head</h1><p style=\"margin-left: 1in; border: 1pt solid red\">Text<img src=\"" +
             Path.Combine(dir, "pic.png") + "\"></p></body></html>");
-        Tern tern = Htn.HtnTern();
-        Htn htn = new Htn(tern);
-        tern.TerSetHtnAssembly(System.Reflection.Assembly.GetAssembly(htn.GetType()));
-        tern.TerSetHtnObject(htn);
+        Htn htn;
+        Tern tern = NewTern(out htn);
         string seen = null;
         htn.Picture += (object sender, ref string name) => { seen = name; return 0; };
         Assert.True(tern.ReadTerFile(file));

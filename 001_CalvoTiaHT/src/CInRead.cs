@@ -24,12 +24,12 @@ namespace CalvoTia.HT
         {
             internal uint Align;
             internal int Left, Right, First, Before, After, BltChar = 1, ListType;
-            internal bool BreakBefore, BreakAfter, InList;
+            internal bool BreakBefore, BreakAfter;
             internal int[] BrdrWidth = new int[4];          // top, bottom, left, right
             internal Color[] BrdrColor = new Color[4];
             internal ParaFmt Inherit()
             {
-                return new ParaFmt { Align = Align, Left = Left, Right = Right, BltChar = BltChar, ListType = ListType, InList = InList };
+                return new ParaFmt { Align = Align, Left = Left, Right = Right, BltChar = BltChar, ListType = ListType };
             }
         }
 
@@ -345,7 +345,6 @@ namespace CalvoTia.HT
                     if (tag == "ul" || tag == "ol")
                     {
                         frame.Para.Left += 360;
-                        frame.Para.InList = true;
                         frame.Para.ListType = tag == "ol" ? (int)HTListType.HTS_NUMST_NUM : 0;
                         frame.Para.BltChar = 1;
                     }

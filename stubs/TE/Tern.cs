@@ -149,7 +149,7 @@ namespace CalvoTia.TE
                 try { return SetTerBuffer(WriteRtf(ReadDocx(data)), title); }
                 catch (Exception) { return false; }
             }
-            return SetTerBuffer(Encoding.UTF8.GetString(data), title);
+            return SetTerBuffer(new StreamReader(new MemoryStream(data), Encoding.UTF8, true).ReadToEnd(), title);
         }
 
         public bool SetTerBuffer(string text, string title)
