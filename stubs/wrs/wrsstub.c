@@ -7,7 +7,6 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <sys/personality.h>
 #include <sys/wait.h>
 #include <unistd.h>
 
@@ -28,31 +27,40 @@ static char *copy_rtf(const unsigned char *data, int len, int *out)
 
 static char *run_wvrtf(const char *path, int *out)
 {
-    int fd[2], status, len = 0, cap = 65536, n;
-    char *mem;
+    static char pad[65];
+    int fd[2], status, len, cap = 65536, n, tries;
+    char *mem = malloc(cap);
     pid_t pid;
 
-    if (pipe(fd) != 0) return NULL;
-    pid = fork();
-    if (pid == 0)
+    /* wvRTF 1.2.9 reads a font code from uninitialised stack and crashes under some stack layouts:
+     * a crashed run is tried again, each time with the stack shifted by an environment variable */
+    memset(pad, ' ', 64);
+    for (tries = 0; tries < 8; tries++)
     {
-        int null = open("/dev/null", O_WRONLY);
-        dup2(fd[1], 1);
-        dup2(null, 2);
-        close(fd[0]);
+        len = 0;
+        status = 0;
+        if (pipe(fd) != 0) break;
+        pid = fork();
+        if (pid == 0)
+        {
+            int null = open("/dev/null", O_WRONLY);
+            dup2(fd[1], 1);
+            dup2(null, 2);
+            close(fd[0]);
+            close(fd[1]);
+            setenv("WRS_STACK_SHIFT", pad + 64 - 8 * tries, 1);
+            execlp("wvRTF", "wvRTF", path, (char *)NULL);
+            _exit(127);
+        }
         close(fd[1]);
-        personality(ADDR_NO_RANDOMIZE);     /* wvRTF 1.2.9 crashes now and then under a random layout */
-        execlp("wvRTF", "wvRTF", path, (char *)NULL);
-        _exit(127);
+        /* the host's signal handlers may interrupt the read and reap the child: the output decides */
+        while ((n = read(fd[0], mem + len, cap - len)) > 0 || (n < 0 && errno == EINTR))
+            if (n > 0 && (len += n) == cap) mem = realloc(mem, cap *= 2);
+        close(fd[0]);
+        if (pid > 0 && waitpid(pid, &status, 0) == pid && WIFSIGNALED(status)) len = 0;
+        if (pid < 0 || len > 0) break;
     }
-    close(fd[1]);
-    mem = malloc(cap);
-    /* the host's signal handlers may interrupt the read and reap the child: the output decides */
-    while ((n = read(fd[0], mem + len, cap - len)) > 0 || (n < 0 && errno == EINTR))
-        if (n > 0 && (len += n) == cap) mem = realloc(mem, cap *= 2);
-    close(fd[0]);
-    waitpid(pid, &status, 0);
-    if (pid < 0 || len == 0)
+    if (len == 0)
     {
         free(mem);
         return NULL;
