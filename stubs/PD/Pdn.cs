@@ -78,7 +78,8 @@ namespace CalvoTia.PD
                 doc.SecuritySettings.UserPassword = UserPassword ?? "";
                 doc.SecuritySettings.OwnerPassword = OwnerPassword ?? "";
                 doc.SecuritySettings.PermitPrint = (PermFlags & 0x04) != 0;
-                doc.SecuritySettings.PermitModifyDocument = (PermFlags & 0x28) != 0;
+                doc.SecuritySettings.PermitModifyDocument = (PermFlags & 0x08) != 0;
+                doc.SecuritySettings.PermitAnnotations = (PermFlags & 0x20) != 0;
                 doc.SecuritySettings.PermitExtractContent = (PermFlags & 0x10) != 0;
             }
         }
