@@ -27,6 +27,10 @@ public class CInTests
         Assert.Equal("Georgia", st.TypeFace);
         Assert.Equal(300, Style("font: large Arial").TwipsSize);
         Assert.Equal(-120, Style("font: 120% Arial").TwipsSize);
+        var px = Style("font: bold 30px Georgia");
+        Assert.Equal(cin.ScrToTwipsY(30), px.TwipsSize);
+        Assert.Equal("Georgia", px.TypeFace);
+        Assert.Equal((uint)HTSFNT.HTSFNT_ITALIC, Style("font: Georgia italic").FontStyles);
     }
 
     [Fact]
@@ -124,6 +128,8 @@ public class CInTests
         var none = Style("border: 0 solid");
         Assert.False(Has(none, ePropUsed.BorderWidth));
         Assert.True(Has2(none, ePropUsed2.BorderWidthSave));
+        Assert.False(Has(Style("border: none"), ePropUsed.BorderWidth));
+        Assert.False(Has2(Style("border-top: none"), ePropUsed2.BrdrTopWidth));
 
         var two = Style("border: 1pt solid blue; border-style: solid none");
         Assert.Equal(20, two.BrdrTopWidth);

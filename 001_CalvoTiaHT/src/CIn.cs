@@ -18,7 +18,7 @@ namespace CalvoTia.HT
 		internal bool GetStyleProps(hc.ClsHtml html, string pProp, int PropLen, out hc.ClsHtsStyle pStyle)
 		{
             string s;
-            int i, k;
+            int i, j, k;
 			bool		SetHtsFont;
 
 			int			el, em;
@@ -146,11 +146,11 @@ namespace CalvoTia.HT
                     if (k - 2 >= 0 && OurCmp(s.Substring(k - 2), "px"))
                     {
                         s = s.Substring(0, k - 2);
-                        el = ToInt(s);
+                        k = ToInt(s);
 
                         // Pixel sizes go through the vertical screen-to-twips conversion, so the
                         // result depends on the display DPI.
-                        pStyle.TwipsSize = ScrToTwipsY(el);
+                        pStyle.TwipsSize = ScrToTwipsY(k);
                         pStyle.PropUsed |= (uint)ePropUsed.FontSize;
                         continue;
                     }
@@ -172,13 +172,13 @@ namespace CalvoTia.HT
                         if (!SetHtsFont)
                         {
                             k = s.Length;
-                            for (i = 0; i < k; i++)
-                                if (s[i] == ',')
+                            for (j = 0; j < k; j++)
+                                if (s[j] == ',')
                                     break;
                             // The face name is cut at the first comma and capped at 33 characters.
-                            if (i > 33)
-                                i = 33;
-                            s = s.Substring(0, i);
+                            if (j > 33)
+                                j = 33;
+                            s = s.Substring(0, j);
 
                             pStyle.TypeFace = s;
                             pStyle.PropUsed |= (uint)ePropUsed.FontTypeFace;
@@ -1068,7 +1068,7 @@ namespace CalvoTia.HT
         /// Parses a border shorthand such as "10px groove #cccccc". Tokens starting with a digit or
         /// '.', and thin/medium/thick, are widths. "none" clears the width and blocks any later
         /// width tokens. "solid" is only noted. Any other token is tried as a colour. When neither
-        /// a width, a colour nor solid is found, a 40-twip width is reported. The width is in twips
+        /// a width, a colour, solid nor none is found, a 40-twip width is reported. The width is in twips
         /// and the colour defaults to black.
         /// </summary>
         internal bool GetStyBorder(hc.ClsHtml html, string StyleStr,
@@ -1158,8 +1158,8 @@ namespace CalvoTia.HT
                     }
                 }
                 // A bare style such as "groove" still yields a visible border of 40 twips, the
-                // same as medium. "solid" alone does not get this default.
-                if ((!WidthUsed && !ColorUsed && !style_solid))
+                // same as medium. "solid" and "none" alone do not get this default.
+                if ((!WidthUsed && !ColorUsed && !style_solid && !color_none))
                 {
                     WidthUsed = true;
                     pWidth = 40;

@@ -165,13 +165,19 @@ namespace CalvoTia.PDG
 			RtfData = doc.RcgGetData();
 			status = tern.SetTerBuffer(RtfData, "");
 			if (!status)
+			{
+				tern.Dispose();
 				return (PrintError(MSG_READ_ERROR, "Error reading rtf data", null));
+			}
 
 			rc = true;
 
 			status = DoPdf(tern, pdn, OutFile, out OutPdf);
 			if (!status)
+			{
+				tern.Dispose();
 				return (PrintError(MSG_CONVERSION, "File conversion error", null));
+			}
 
 			tern.Dispose();
 			return (rc);
@@ -196,6 +202,7 @@ namespace CalvoTia.PDG
 			status = tern.SetTerBuffer(RtfData, "");
 			if (!status)
 			{
+				tern.Dispose();
 				PrintError(MSG_READ_ERROR, "Error reading rtf data", null);
 				return (null);
 			}
@@ -203,6 +210,7 @@ namespace CalvoTia.PDG
 			status = DoPdf(tern, pdn, "", out OutBuf);
 			if (!status)
 			{
+				tern.Dispose();
 				PrintError(MSG_CONVERSION, "File conversion error", null);
 				return (null);
 			}
@@ -227,7 +235,7 @@ namespace CalvoTia.PDG
 		public bool PdgWriteToFile(string file, string PdfString)
 		{
 			bool rc = false;
-			FileStream    fs;
+			FileStream    fs = null;
 			BinaryWriter  w;
 			byte[] pdf;
 			int i, l;
@@ -251,6 +259,7 @@ namespace CalvoTia.PDG
 			}
 			catch (Exception ex)
 			{
+				if (fs != null) fs.Close();
 			}
 
 			return (rc);
@@ -494,7 +503,7 @@ namespace CalvoTia.PDG
 					{
 					}
 						
-					if (i < 0x20)
+					if (i < l)
 						isCrLf = true;
 					if (!isCrLf)
 						str = str + "\r\n";

@@ -162,13 +162,19 @@ namespace CalvoTia.WH
             {
                 // read .docx file into tern 
                 if (!tern.ReadTerFile(InFile))
+                {
+                    htn.TernDispose();
                     return PrintError(MSG_READ_ERROR, "Error reading docx input file", null);
+                }
             }
             else
             {
                 // put the rtf file into tern
                 if (!tern.SetTerBuffer(rtf, ""))
+                {
+                    htn.TernDispose();
                     return PrintError(MSG_READ_ERROR, "Error reading rtf data", null);
+                }
             }
             SetPaper(tern);
             
@@ -186,7 +192,10 @@ namespace CalvoTia.WH
             // save tern as .htm
             tern.TerSetOutputFormat(4);
             if (!tern.SaveTerFile(OutFile))
+            {
+                htn.TernDispose();
                 return PrintError(MSG_WRITE_ERROR, "Error writing output file", null);
+            }
 
             bOk = true;
             htn.TernDispose();
@@ -226,6 +235,7 @@ namespace CalvoTia.WH
                 // put the docx file into tern
                 if (!tern.SetTerBuffer(InData, ""))
                 {
+                    htn.TernDispose();
                     PrintError(MSG_READ_ERROR, "Error reading input file", null);
                     return null;
                 }
@@ -235,6 +245,7 @@ namespace CalvoTia.WH
                 // put the rtf file into tern
                 if (!tern.SetTerBuffer(rtf, ""))
                 {
+                    htn.TernDispose();
                     PrintError(MSG_READ_ERROR, "Error reading input file", null);
                     return null;
                 }
@@ -257,6 +268,7 @@ namespace CalvoTia.WH
             OutString = tern.GetTerBuffer();
             if ((OutString == null) || (OutString == ""))
             {
+                htn.TernDispose();
                 PrintError(MSG_WRITE_ERROR, "Error retrieving output string", null);
                 return null;
             }
@@ -549,7 +561,10 @@ namespace CalvoTia.WH
             if ((reader = new StreamReader(InpFile)) != null)
             {
                 if (TMP_SIZE != reader.Read(tempBuff, 0, TMP_SIZE))
+                {
+                    reader.Close();
                     return false;
+                }
                 pSign = new string(tempBuff, 0, TMP_SIZE);
                 reader.Close();
                 return true;
@@ -1235,6 +1250,7 @@ namespace CalvoTia.WH
 
             if (hMem == (IntPtr)0)
             {
+                Win32.WrsEndSession(sessionId);
                 PrintError(MSG_DOC_TO_RTF, "WRS conversion failed!", "ConvertDocFile");
                 return null;
             }
@@ -1299,6 +1315,7 @@ namespace CalvoTia.WH
 
             if (hMem == (IntPtr)0)
             {
+                Win64.WrsEndSession(sessionId);
                 PrintError(MSG_DOC_TO_RTF, "WRS conversion failed!", "ConvertDocFile");
                 return null;
             }
