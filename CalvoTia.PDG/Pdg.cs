@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.IO;
 using System.ComponentModel;
-using System.Security.Permissions;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 using CalvoTia.TE;
@@ -249,7 +248,7 @@ namespace CalvoTia.PDG
 			try
 			{
 				fs = new FileStream(file,FileMode.Create,FileAccess.Write);
-                w = new BinaryWriter((Stream)fs);		// create the output writer
+                w = new BinaryWriter(fs);		// create the output writer
 				if (w != null)
 				{
 					w.Write(pdf);
@@ -257,7 +256,7 @@ namespace CalvoTia.PDG
 					rc = true;
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				if (fs != null) fs.Close();
 			}
@@ -292,8 +291,6 @@ namespace CalvoTia.PDG
 			pdn.UserPassword = PropUserPassword;
 			pdn.OwnerPassword = PropOwnerPassword;
 			pdn.InWebServer = InServer;
-
-			i = tern.TerGetParam(5);
 
 			pdn.PdcStartDoc(OutFile);
 			tern.TerSetPrintPreview(true);
@@ -463,12 +460,11 @@ namespace CalvoTia.PDG
 			return (OurPrintf(str, false));
 		}
 
-		static private unsafe bool OurPrintf(object msg, bool LogIt)
+		static private bool OurPrintf(object msg, bool LogIt)
 		{
-			const int GW_CHILD = 5, EM_SETSEL = 0xB1, EM_SCROLLCARET = 0xB7, EM_REPLACESEL = 0xC2;
 			const string pdgLogPath = @"c:\temp\pdg.log";
 			string str;
-			IntPtr pMe = (IntPtr)0;
+			IntPtr pMe = IntPtr.Zero;
 			IntPtr hWnd = IntPtr.Zero;
 
 			str = msg.ToString();
@@ -477,7 +473,7 @@ namespace CalvoTia.PDG
 			{
 				StreamWriter sw = null;
 				try	{ sw = new StreamWriter(pdgLogPath, true, Encoding.ASCII); }
-				catch (Exception ex) { return (false); }
+				catch (Exception) { return (false); }
 				DateTime dt;
 				string str2;
 
@@ -499,7 +495,7 @@ namespace CalvoTia.PDG
 					bool isCrLf = false;
 					int  i, l;
 					l = str.Length;
-					for (i = 0 ; i < l && (int) str[i] >= 0x20  ; ++i)
+					for (i = 0 ; i < l && str[i] >= 0x20  ; ++i)
 					{
 					}
 						
@@ -509,16 +505,16 @@ namespace CalvoTia.PDG
 						str = str + "\r\n";
 
 					// Set the selection to the last char
-					Win32.SendMessage(pMe, EM_SETSEL, (IntPtr)32767, (IntPtr)32767 );
-					Win32.SendMessage(pMe, EM_REPLACESEL, (IntPtr)0, str);
-					Win32.SendMessage(pMe, EM_SCROLLCARET, (IntPtr)0, (IntPtr)0);
+					Win32.SendMessage(pMe, Win32.EM_SETSEL, (IntPtr)32767, (IntPtr)32767 );
+					Win32.SendMessage(pMe, Win32.EM_REPLACESEL, IntPtr.Zero, str);
+					Win32.SendMessage(pMe, Win32.EM_SCROLLCARET, IntPtr.Zero, IntPtr.Zero);
 
 					if (isCrLf)
 					{
 						str = "\r\n";
-						Win32.SendMessage(pMe, EM_SETSEL, (IntPtr)32767, (IntPtr)32767 );
-						Win32.SendMessage(pMe, EM_REPLACESEL, (IntPtr)0, str);
-						Win32.SendMessage(pMe, EM_SCROLLCARET, (IntPtr)0, (IntPtr)0);
+						Win32.SendMessage(pMe, Win32.EM_SETSEL, (IntPtr)32767, (IntPtr)32767 );
+						Win32.SendMessage(pMe, Win32.EM_REPLACESEL, IntPtr.Zero, str);
+						Win32.SendMessage(pMe, Win32.EM_SCROLLCARET, IntPtr.Zero, IntPtr.Zero);
 					}
 
 				}
@@ -914,7 +910,7 @@ namespace CalvoTia.PDG
 		internal int MulDiv(int x, int y, int z) 
 		{
 		    long quotient;
-			long product = (long)x * (long)y;
+			long product = (long)x * y;
 			quotient = product / z;
 			product %= z;
 			if (product >= (z >> 1))
