@@ -12,12 +12,12 @@ namespace CalvoTia.HT
     // The HTML converter attached to a Tern: writes its document as HTML and reads HTML into it.
     public class Htn
     {
-        internal const int HFLAG_NO_PICT_PATH = 0x00000004;
-        internal const int HFLAG_NO_SPAN_TAG = 0x00001000;
-        internal const int HFLAG_NO_FONT = 0x00020000;
-        internal const int HFLAG_SEGMENT_ONLY = 0x00818000;
-        internal const int HFLAG2_XLATE_SINGLE_QUOTE = 0x00000100;
-        internal const int HFLAG2_PICT_AS_BMP = 0x00000800;
+        public const int HFLAG_NO_PICT_PATH = 0x00000004;
+        public const int HFLAG_NO_SPAN_TAG = 0x00001000;
+        public const int HFLAG_NO_FONT = 0x00020000;
+        public const int HFLAG_SEGMENT_ONLY = 0x00818000;
+        public const int HFLAG2_XLATE_SINGLE_QUOTE = 0x00000100;
+        public const int HFLAG2_PICT_AS_BMP = 0x00000800;
 
         public delegate void EventSavePicture(object sender, ref string PictName);
         public delegate int EventPicture(object sender, ref string PictName);

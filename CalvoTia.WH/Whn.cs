@@ -7,7 +7,6 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
 
 
 namespace CalvoTia.WH
@@ -132,8 +131,7 @@ namespace CalvoTia.WH
             string rtf = "";
             bool IsDocx = false;
 
-            bool test = DrawEval();
-            if (!test)
+            if (!DrawEval())
                 return false;
 
             if (!File.Exists(InFile))
@@ -211,8 +209,7 @@ namespace CalvoTia.WH
             string rtf = "";
             bool IsDocx;
 
-            bool test = DrawEval();
-            if (!test)
+            if (!DrawEval())
                 return null;
 
             // Find the input file type - want to determine if we have a .docx
@@ -396,11 +393,11 @@ namespace CalvoTia.WH
             tern.Width = 576;		// 8" wide
             tern.UseWindow = false;
             tern.TerSetFlags(true, 0x00100004);
-            tern.TerSetFlags2(true, WHFLAG_SAVE_PICT_AS_BMP);
+            tern.TerSetFlags2(true, 0x00000800);
             tern.TerSetFlags5(true, 0x48000000);
             tern.TerSetFlags8(True(WhsFlags & WHFLAG_FIX_NEG_INDENT), 0x00000020);
             if (True(WhsFlags & WHFLAG_LIST_TO_TEXT))
-                tern.TerSetFlags6(true, WHFLAG_INPUT_FIELD_TO_TEXT_BOX);
+                tern.TerSetFlags6(true, 0x00008000);
             tern.InServer = true;
             if (WebDir.Length > 0)
                 tern.TerSetWebFolder(WebDir);
@@ -411,22 +408,22 @@ namespace CalvoTia.WH
             htn = new Htn(tern);
             if ((WhsFlags & Whn.WHFLAG_SEGMENT_ONLY) != 0)
             {
-                htn.HtsSetFlags(true, 0x00818000);
+                htn.HtsSetFlags(true, Htn.HFLAG_SEGMENT_ONLY);
             }
 
             if ((WhsFlags & Whn.WHFLAG_NO_PICT_PATH) != 0)
             {
-                htn.HtsSetFlags(true, 0x00000004);
+                htn.HtsSetFlags(true, Htn.HFLAG_NO_PICT_PATH);
             }
 
             if ((WhsFlags & Whn.WHFLAG_NO_SPAN_TAG) != 0)
             {
-                htn.HtsSetFlags(true, 0x00001000);
+                htn.HtsSetFlags(true, Htn.HFLAG_NO_SPAN_TAG);
             }
 
             if ((WhsFlags & Whn.WHFLAG_NO_FONT) != 0)
             {
-                htn.HtsSetFlags(true, 0x00020000);
+                htn.HtsSetFlags(true, Htn.HFLAG_NO_FONT);
             }
 
             if ((WhsFlags & Whn.WHFLAG_FLASH_SUPPORT) != 0)
@@ -436,12 +433,12 @@ namespace CalvoTia.WH
 
             if ((WhsFlags & Whn.WHFLAG_XLATE_SINGLE_QUOTE) != 0)
             {
-                htn.HtsSetFlags2(true, 0x00000100);
+                htn.HtsSetFlags2(true, Htn.HFLAG2_XLATE_SINGLE_QUOTE);
             }
 
             if ((WhsFlags & Whn.WHFLAG_SAVE_PICT_AS_BMP) != 0)
             {
-                htn.HtsSetFlags2(true, 0x00000800);
+                htn.HtsSetFlags2(true, Htn.HFLAG2_PICT_AS_BMP);
             }
             if ((WhsFlags & Whn.WHFLAG_NO_COMBOBOX) != 0)
             {
@@ -1208,7 +1205,7 @@ namespace CalvoTia.WH
         internal string ConvertDocFile(string InputFile, byte[] InBytes)
         {
             int WRF_HTTP_IMAGES_ALLOWED = 0x00000001;
-            IntPtr hMem = (System.IntPtr)0;
+            IntPtr hMem = IntPtr.Zero;
             int sessionId;
             int OutMemSize = 0;
             int len;
@@ -1248,7 +1245,7 @@ namespace CalvoTia.WH
             else
                 hMem = Win32.WrsConvertFileToBuffer(sessionId, InputFile, out OutMemSize);
 
-            if (hMem == (IntPtr)0)
+            if (hMem == IntPtr.Zero)
             {
                 Win32.WrsEndSession(sessionId);
                 PrintError(MSG_DOC_TO_RTF, "WRS conversion failed!", "ConvertDocFile");
@@ -1270,7 +1267,7 @@ namespace CalvoTia.WH
         internal string ConvertDocFile64(string InputFile, byte[] InBytes)
         {
             int WRF_HTTP_IMAGES_ALLOWED = 0x00000001;
-            IntPtr hMem = (System.IntPtr)0;
+            IntPtr hMem = IntPtr.Zero;
             int sessionId;
             int OutMemSize = 0;
             string RtfString;
@@ -1313,7 +1310,7 @@ namespace CalvoTia.WH
             else
                 hMem = Win64.WrsConvertFileToBuffer(sessionId, InputFile, out OutMemSize);
 
-            if (hMem == (IntPtr)0)
+            if (hMem == IntPtr.Zero)
             {
                 Win64.WrsEndSession(sessionId);
                 PrintError(MSG_DOC_TO_RTF, "WRS conversion failed!", "ConvertDocFile");
@@ -1356,17 +1353,17 @@ namespace CalvoTia.WH
         //====================================== service procedures ==================
         internal bool True(int val)
         {
-            return ((val != 0) ? true : false);
+            return (val != 0);
         }
         internal bool False(int val)
         {
-            return ((val == 0) ? true : false);
+            return (val == 0);
         }
 
         internal int MulDiv(int x, int y, int z)
         {
             long Acml, Residue;
-            Acml = (long)x * (long)y;
+            Acml = (long)x * y;
 
             Residue = Acml / z;
             Acml = Acml % z;
