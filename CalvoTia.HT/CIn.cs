@@ -47,7 +47,7 @@ namespace CalvoTia.HT
                 em = (hc.FontSize[3] - 1) * 20;
                 // Each keyword step scales by 1.25. With em = 240, small gives 192, large gives
                 // 300 and xx-large gives 468. Integer truncation happens after the whole product.
-                relsize = (float)1.25;
+                relsize = 1.25f;
                 SetHtsFont = false;
 
                 // The shorthand is split on single spaces only. Tokens are tried as style words,
@@ -693,7 +693,7 @@ namespace CalvoTia.HT
                 // valign is preset for every value. Only the four alignment keywords set the
                 // VertAlign bit. super and sub set font bits instead, and unknown values leave
                 // only the preset with no flag.
-                pStyle.valign = ((int)HTSPAN.SUPERSUB_VS_ALIGNTH);
+                pStyle.valign = (int)HTSPAN.SUPERSUB_VS_ALIGNTH;
                 if (OurCmp(e.TempString, "baseline"))
                 { // actually table cell region.
                     pStyle.valign = (int)HTSPAN.SUPERSUB_VS_ALIGNBL;
@@ -816,8 +816,7 @@ namespace CalvoTia.HT
             // The border shorthand sets one width and colour for the whole box.
             if (ExtractSpanStyleAttrib(pProp, "border", out e.TempString))
             {
-                s = e.TempString; // just to repeat
-                GetStyBorder(html, s, out WidthUsed, out el, out ColorUsed, out cr);
+                GetStyBorder(html, e.TempString, out WidthUsed, out el, out ColorUsed, out cr);
 
                 // A zero or missing width is not stored. BorderWidthSave is raised instead, so a 0
                 // width does not make downstream code fall back to a double border style.
@@ -842,8 +841,7 @@ namespace CalvoTia.HT
             // above.
             if (ExtractSpanStyleAttrib(pProp, "border-top", out e.TempString))
             {
-                s = e.TempString; // just to repeat
-                GetStyBorder(html, s, out WidthUsed, out el, out ColorUsed, out cr);
+                GetStyBorder(html, e.TempString, out WidthUsed, out el, out ColorUsed, out cr);
 
                 if (WidthUsed)
                 {
@@ -858,8 +856,7 @@ namespace CalvoTia.HT
             }
             if (ExtractSpanStyleAttrib(pProp, "border-bottom", out e.TempString))
             {
-                s = e.TempString; // just to repeat
-                GetStyBorder(html, s, out WidthUsed, out el, out ColorUsed, out cr);
+                GetStyBorder(html, e.TempString, out WidthUsed, out el, out ColorUsed, out cr);
 
                 if (WidthUsed)
                 {
@@ -874,8 +871,7 @@ namespace CalvoTia.HT
             }
             if (ExtractSpanStyleAttrib(pProp, "border-left", out e.TempString))
             {
-                s = e.TempString; // just to repeat
-                GetStyBorder(html, s, out WidthUsed, out el, out ColorUsed, out cr);
+                GetStyBorder(html, e.TempString, out WidthUsed, out el, out ColorUsed, out cr);
                 if (WidthUsed)
                 {
                     pStyle.BrdrLeftWidth = el;
@@ -889,8 +885,7 @@ namespace CalvoTia.HT
             }
             if (ExtractSpanStyleAttrib(pProp, "border-right", out e.TempString))
             {
-                s = e.TempString; // just to repeat
-                GetStyBorder(html, s, out WidthUsed, out el, out ColorUsed, out cr);
+                GetStyBorder(html, e.TempString, out WidthUsed, out el, out ColorUsed, out cr);
 
                 if (WidthUsed)
                 {
@@ -915,7 +910,7 @@ namespace CalvoTia.HT
                     ePropUsed2.BrdrRightWidth |
                     ePropUsed2.BrdrBotWidth));
                 // reset all width or color
-                hc.ResetUintFlag(ref pStyle.PropUsed, (uint)(ePropUsed.BorderWidth));
+                hc.ResetUintFlag(ref pStyle.PropUsed, (uint)ePropUsed.BorderWidth);
                 hc.ResetUintFlag(ref pStyle.Prop2Used, (uint)(ePropUsed2.BrdrLeftWidth |
                     ePropUsed2.BrdrTopWidth |
                     ePropUsed2.BrdrRightWidth |
@@ -964,22 +959,22 @@ namespace CalvoTia.HT
                 else if (k == 3)
                 { // 3 values, 1st for top, 2nd for left & right, 3rd for bottom
                     if (BorderSet(html, arr[0])) // top
-                        pStyle.Prop2Used |= (uint)(ePropUsed2.BrdrTopWidth);
+                        pStyle.Prop2Used |= (uint)ePropUsed2.BrdrTopWidth;
                     if (BorderSet(html, arr[1])) // left & right
                         pStyle.Prop2Used |= (uint)(ePropUsed2.BrdrLeftWidth | ePropUsed2.BrdrRightWidth);
                     if (BorderSet(html, arr[2])) // bottom
-                        pStyle.Prop2Used |= (uint)(ePropUsed2.BrdrBotWidth);
+                        pStyle.Prop2Used |= (uint)ePropUsed2.BrdrBotWidth;
                 }
                 else if (k == 4)
                 { // 4 values, 1 value each for top, right, bottom, left in that order. 
                     if (BorderSet(html, arr[0])) // top
-                        pStyle.Prop2Used |= (uint)(ePropUsed2.BrdrTopWidth);
+                        pStyle.Prop2Used |= (uint)ePropUsed2.BrdrTopWidth;
                     if (BorderSet(html, arr[1])) // right
-                        pStyle.Prop2Used |= (uint)(ePropUsed2.BrdrRightWidth);
+                        pStyle.Prop2Used |= (uint)ePropUsed2.BrdrRightWidth;
                     if (BorderSet(html, arr[2])) // bottom
-                        pStyle.Prop2Used |= (uint)(ePropUsed2.BrdrBotWidth);
+                        pStyle.Prop2Used |= (uint)ePropUsed2.BrdrBotWidth;
                     if (BorderSet(html, arr[3])) // left
-                        pStyle.Prop2Used |= (uint)(ePropUsed2.BrdrLeftWidth);
+                        pStyle.Prop2Used |= (uint)ePropUsed2.BrdrLeftWidth;
                 }
             }
 
@@ -1032,23 +1027,23 @@ namespace CalvoTia.HT
             else if (strcmpi(str, "square") == 0)
                 pBltChar = 3; // ideally it is numerator-minus in symbol font 
             else if (strcmpi(str, "decimal") == 0)
-                pListType = ((int)HTListType.HTS_NUMST_NUM);
+                pListType = (int)HTListType.HTS_NUMST_NUM;
             else if (strcmpi(str, "decimal-leading-zero") == 0)
-                pListType = ((int)HTListType.HTS_NUMST_NUM0);
+                pListType = (int)HTListType.HTS_NUMST_NUM0;
             else if (strcmpi(str, "lower-alpha") == 0)
-                pListType = ((int)HTListType.HTS_NUMST_ALPHA);
+                pListType = (int)HTListType.HTS_NUMST_ALPHA;
             else if (strcmpi(str, "lower-greek") == 0)
-                pListType = ((int)HTListType.HTS_NUMST_ALPHA);
+                pListType = (int)HTListType.HTS_NUMST_ALPHA;
             else if (strcmpi(str, "lower-latin") == 0)
-                pListType = ((int)HTListType.HTS_NUMST_ALPHA);
+                pListType = (int)HTListType.HTS_NUMST_ALPHA;
             else if (strcmpi(str, "lower-roman") == 0)
-                pListType = ((int)HTListType.HTS_NUMST_ROMAN);
+                pListType = (int)HTListType.HTS_NUMST_ROMAN;
             else if (strcmpi(str, "upper-alpha") == 0)
-                pListType = ((int)HTListType.HTS_NUMST_BIGALPHA);
+                pListType = (int)HTListType.HTS_NUMST_BIGALPHA;
             else if (strcmpi(str, "upper-latin") == 0)
-                pListType = ((int)HTListType.HTS_NUMST_BIGALPHA);
+                pListType = (int)HTListType.HTS_NUMST_BIGALPHA;
             else if (strcmpi(str, "upper-roman") == 0)
-                pListType = ((int)HTListType.HTS_NUMST_BIGROMAN);
+                pListType = (int)HTListType.HTS_NUMST_BIGROMAN;
 
             return true;
         }
@@ -1159,7 +1154,7 @@ namespace CalvoTia.HT
                 }
                 // A bare style such as "groove" still yields a visible border of 40 twips, the
                 // same as medium. "solid" and "none" alone do not get this default.
-                if ((!WidthUsed && !ColorUsed && !style_solid && !color_none))
+                if (!WidthUsed && !ColorUsed && !style_solid && !color_none)
                 {
                     WidthUsed = true;
                     pWidth = 40;
