@@ -1070,8 +1070,8 @@ namespace CalvoTia.HT
             out bool WidthUsed, out int pWidth, out bool ColorUsed, out Color pColor)
         {
             int i, j;
-            bool bSkip, bSkip2;
-            bool color_none = false, style_solid = false;
+            bool IsWidth, IsColor;
+            bool style_none = false, style_solid = false;
             Color cr;
             string[] arr;
             string s;
@@ -1094,22 +1094,22 @@ namespace CalvoTia.HT
                     if (arr[i] == null || arr[i].Length == 0)
                         continue;
 
-                    bSkip = false;
+                    IsWidth = false;
                     // is it a pixel?
                     if (arr[i][0] >= '0' && arr[i][0] <= '9')
-                        bSkip = true; // clever ha
+                        IsWidth = true;
                     else if (arr[i][0] == '.')
-                        bSkip = true;
+                        IsWidth = true;
                     else if (strcmpi(arr[i], "thin") == 0)
-                        bSkip = true;
+                        IsWidth = true;
                     else if (strcmpi(arr[i], "medium") == 0)
-                        bSkip = true;
+                        IsWidth = true;
                     else if (strcmpi(arr[i], "thick") == 0)
-                        bSkip = true;
+                        IsWidth = true;
 
-                    if (bSkip)
+                    if (IsWidth)
                     {
-                        if (!color_none)
+                        if (!style_none)
                         {
                             WidthUsed = true;
                             pWidth = GetStyBorderWidth(html, arr[i]);
@@ -1119,7 +1119,7 @@ namespace CalvoTia.HT
                     {
                         if (strcmpi(arr[i], "none") == 0)
                         {
-                            color_none = true;
+                            style_none = true;
                             WidthUsed = false;
                             pWidth = 0;
                         }
@@ -1139,8 +1139,8 @@ namespace CalvoTia.HT
                             {
                                 s = s + arr[i + 1] + arr[i + 2];
                             }
-                            cr = ExtractColor2(s, out bSkip2);
-                            if (bSkip2)
+                            cr = ExtractColor2(s, out IsColor);
+                            if (IsColor)
                             {
                                 ColorUsed = true;
                                 pColor = cr;
@@ -1154,7 +1154,7 @@ namespace CalvoTia.HT
                 }
                 // A bare style such as "groove" still yields a visible border of 40 twips, the
                 // same as medium. "solid" and "none" alone do not get this default.
-                if (!WidthUsed && !ColorUsed && !style_solid && !color_none)
+                if (!WidthUsed && !ColorUsed && !style_solid && !style_none)
                 {
                     WidthUsed = true;
                     pWidth = 40;
